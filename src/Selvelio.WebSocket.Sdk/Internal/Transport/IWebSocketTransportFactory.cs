@@ -1,0 +1,6 @@
+namespace Selvelio.WebSocket.Sdk;
+
+internal interface IWebSocketTransportFactory
+{
+    IWebSocketTransport Create();
+}
