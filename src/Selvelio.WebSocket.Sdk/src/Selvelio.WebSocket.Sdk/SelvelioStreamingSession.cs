@@ -143,8 +143,6 @@ public sealed class SelvelioStreamingSession : IDisposable, IAsyncDisposable
             return;
         }
 
-        _receiveCancellation.Cancel();
-
         using var closeCts = new CancellationTokenSource(_closeTimeout);
         try
         {
@@ -284,6 +282,7 @@ public sealed class SelvelioStreamingSession : IDisposable, IAsyncDisposable
         }
         catch (Exception exception)
         {
+            _state = SessionState.Faulted;
             if (!_sessionInfo.Task.IsCompleted)
             {
                 _sessionInfo.TrySetException(exception);
