@@ -32,42 +32,34 @@ internal sealed class SpeechSession
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         var (type, payload) = await ReceiveAsync(cancellationToken);
-        var start = type == WebSocketMessageType.Text ? ParseJson(payload) : null;
-        if (start is not { } startMessage || Text(startMessage, "type") != "session.start")
+        var start = type == WebSocketMessageType.Text ? Parse(payload) : null;
+        if (start?.Type != "session.start")
         {
             await FailAsync("invalid_message", "The first message must be session.start.", cancellationToken);
             return;
         }
 
-        var model = Text(startMessage, "model");
-        var config = startMessage.TryGetProperty("config", out var configElement) ? configElement : default;
-        var language = config.ValueKind == JsonValueKind.Object ? Text(config, "language") : null;
-        var authentication = startMessage.TryGetProperty("authentication", out var authElement)
-                             && authElement.ValueKind == JsonValueKind.Object
-            ? authElement
-            : default;
-        if (authentication.ValueKind == JsonValueKind.Undefined
-            || !_settings.Accepts(Text(authentication, "apiKey"), Text(authentication, "token")))
+        if (!_settings.Accepts(start.Authentication?.ApiKey, start.Authentication?.Token))
         {
             await FailAsync("unauthorized", "The apiKey or token is not valid.", cancellationToken);
             return;
         }
 
+        var model = start.Model;
         if (!_catalog.HasModel(model))
         {
-            await FailAsync("unknown_model", $"Model '{model}' is not served here.", cancellationToken);
+            await FailAsync("unknown_model", $"Model {model} is not served here.", cancellationToken);
             return;
         }
 
+        var language = start.Config?.Language;
         if (!_catalog.Supports(model!, language))
         {
-            await FailAsync("unsupported_language", $"Model '{model}' does not support language '{language}'.", cancellationToken);
+            await FailAsync("unsupported_language", $"Model {model} does not support language {language}.", cancellationToken);
             return;
         }
 
-        var endpointDetection = config.ValueKind != JsonValueKind.Object
-                                || !config.TryGetProperty("enableEndpointDetection", out var endpointElement)
-                                || endpointElement.GetBoolean();
+        var endpointDetection = start.Config?.EnableEndpointDetection ?? true;
         using var decoder = new PocketSphinxDecoder(_settings.ModelDirectory);
         decoder.StartUtterance();
         await SendAsync(new { type = "session.info", sessionId = _sessionId, resolvedModel = model, usedFallback = false }, cancellationToken);
@@ -104,7 +96,7 @@ internal sealed class SpeechSession
                 continue;
             }
 
-            if (ParseJson(payload) is { } end && Text(end, "type") == "session.end")
+            if (type == WebSocketMessageType.Text && Parse(payload)?.Type == "session.end")
             {
                 await SendFinalAsync(decoder, cancellationToken);
                 await SendAsync(new { type = "session.completed", sessionId = _sessionId, totalSegments = _totalSegments, totalWords = _totalWords }, cancellationToken);
@@ -117,19 +109,11 @@ internal sealed class SpeechSession
         }
     }
 
-    private static string? Text(JsonElement element, string property)
-    {
-        return element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()
-            : null;
-    }
-
-    private static JsonElement? ParseJson(byte[] payload)
+    private static Envelope? Parse(byte[] payload)
     {
         try
         {
-            using var document = JsonDocument.Parse(payload);
-            return document.RootElement.ValueKind == JsonValueKind.Object ? document.RootElement.Clone() : null;
+            return JsonSerializer.Deserialize<Envelope>(payload, JsonOptions);
         }
         catch (JsonException)
         {
@@ -182,4 +166,13 @@ internal sealed class SpeechSession
 
         return (result.MessageType, message.ToArray());
     }
+
+    /// <summary>
+    /// The fields of session.start and session.end that the stand-in reads.
+    /// </summary>
+    private sealed record Envelope(string? Type, string? Model, Credentials? Authentication, SessionConfig? Config);
+
+    private sealed record Credentials(string? ApiKey, string? Token);
+
+    private sealed record SessionConfig(string? Language, bool EnableEndpointDetection = true);
 }

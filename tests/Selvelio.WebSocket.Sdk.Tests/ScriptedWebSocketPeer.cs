@@ -48,9 +48,9 @@ internal sealed class ScriptedWebSocketPeer : IDisposable
         });
     }
 
-    public static async Task<WebSocketReceiveResult> ReceiveAsync(ServerWebSocket socket, byte[] buffer)
+    public static Task<WebSocketReceiveResult> ReceiveAsync(ServerWebSocket socket, byte[] buffer)
     {
-        return await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+        return socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
     }
 
     public static async Task<string> ReceiveTextAsync(ServerWebSocket socket)
