@@ -15,6 +15,7 @@ if (args.Length == 0)
     return 2;
 }
 
+var audio = ReadWavData(args[0]);
 var baseUrl = Environment.GetEnvironmentVariable("SELVELIO_BASE_URL");
 try
 {
@@ -35,7 +36,6 @@ try
     Console.WriteLine($"session {session.SessionInfo!.SessionId} on {session.SessionInfo.ResolvedModel}");
 
     var reading = PrintMessagesAsync(session);
-    var audio = ReadWavData(args[0]);
     for (var offset = 0; offset < audio.Length; offset += FrameBytes)
     {
         await session.SendAudioAsync(audio.AsMemory(offset, Math.Min(FrameBytes, audio.Length - offset)));
