@@ -85,9 +85,10 @@ internal sealed class ScriptedWebSocketPeer : IDisposable
         {
         }
 
+        var clientCloseStatus = socket.CloseStatus;
         await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
         socket.Dispose();
-        return socket.CloseStatus;
+        return clientCloseStatus;
     }
 
     public void Dispose()
