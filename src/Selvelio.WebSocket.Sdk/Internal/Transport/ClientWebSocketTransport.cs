@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -39,7 +40,7 @@ internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposabl
     public async Task<WebSocketTransportMessage> ReceiveAsync(CancellationToken cancellationToken)
     {
         var buffer = new byte[ReceiveBufferSize];
-        using var memory = new System.IO.MemoryStream();
+        using var memory = new MemoryStream();
 
         WebSocketReceiveResult result;
         do
@@ -63,7 +64,7 @@ internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposabl
             : WebSocketTransportMessage.Binary(memory.ToArray());
     }
 
-    public Task CloseAsync(WebSocketCloseStatus closeStatus, string statusDescription, CancellationToken cancellationToken)
+    public Task CloseAsync(WebSocketCloseStatus closeStatus, string? statusDescription, CancellationToken cancellationToken)
     {
         return _socket.CloseAsync(closeStatus, statusDescription, cancellationToken);
     }

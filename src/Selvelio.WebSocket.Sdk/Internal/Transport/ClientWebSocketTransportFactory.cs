@@ -5,9 +5,9 @@ namespace Selvelio.WebSocket.Sdk;
 
 internal sealed class ClientWebSocketTransportFactory : IWebSocketTransportFactory
 {
-    private readonly Func<ClientWebSocket> _clientWebSocketFactory;
+    private readonly Func<ClientWebSocket>? _clientWebSocketFactory;
 
-    public ClientWebSocketTransportFactory(Func<ClientWebSocket> clientWebSocketFactory)
+    public ClientWebSocketTransportFactory(Func<ClientWebSocket>? clientWebSocketFactory)
     {
         _clientWebSocketFactory = clientWebSocketFactory;
     }
