@@ -14,7 +14,7 @@ namespace Selvelio.WebSocket.Sdk;
 /// </summary>
 public sealed class SelvelioStreamingClient : IDisposable
 {
-    private const string StreamEndpoint = "/api/v1/speech-services/stream";
+    internal const string StreamEndpoint = "/api/v1/speech-services/stream";
     private const string ModelsEndpoint = "/api/v1/speech-services/models";
 
     private readonly SelvelioStreamingClientOptions _options;

@@ -190,7 +190,7 @@ public sealed class SelvelioStreamingSession : IDisposable, IAsyncDisposable
             transport,
             SelvelioStreamingClient.BuildWebSocketUri(
                 options.BaseUrl,
-                "/api/v1/speech-services/stream"),
+                SelvelioStreamingClient.StreamEndpoint),
             start,
             options.SessionStartTimeout,
             options.WebSocketCloseTimeout);
@@ -251,7 +251,6 @@ public sealed class SelvelioStreamingSession : IDisposable, IAsyncDisposable
                     if (_state is SessionState.Faulted)
                     {
                         _messages.Writer.TryComplete(exception);
-                        break;
                     }
 
                     break;
