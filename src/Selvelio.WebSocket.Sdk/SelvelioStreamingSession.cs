@@ -262,7 +262,7 @@ public sealed class SelvelioStreamingSession : IDisposable, IAsyncDisposable
                         "The Selvelio streaming endpoint sent an unexpected binary message.");
                 }
 
-                var json = Encoding.UTF8.GetString(frame.Payload.ToArray());
+                var json = Encoding.UTF8.GetString(frame.Payload.Span);
                 var message = SelvelioStreamingProtocol.DeserializeServerMessage(json);
                 await _messages.Writer.WriteAsync(message, cancellationToken).ConfigureAwait(false);
                 HandleServerMessage(message);
